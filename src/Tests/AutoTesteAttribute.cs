@@ -1,0 +1,21 @@
+using System;
+
+namespace PDV_Launcher.Tests
+{
+    /// <summary>
+    /// AllowMultiple lets one method carry several cases, each pairing an expected result with its
+    /// arguments.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
+    public class AutoTesteAttribute : Attribute
+    {
+        public object ResultadoEsperado { get; }
+        public object[] Parametros { get; }
+
+        public AutoTesteAttribute(object resultadoEsperado, params object[] parametros)
+        {
+            ResultadoEsperado = resultadoEsperado;
+            Parametros = parametros;
+        }
+    }
+}
