@@ -1,5 +1,4 @@
 using PDV_Launcher.Service.Shared;
-using PDV_Launcher.Service.Shared.PrinterService;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
@@ -57,7 +56,7 @@ public partial class App : Application
         try
         {
             // Tenta pegar a posse do mutex novamente silenciosamente
-            _mutex = galdeLia.Threading.Mutex(true, LauncherMutexName, out _);
+            _mutex = new System.Threading.Mutex(true, LauncherMutexName, out _);
         }
         catch { }
     }
@@ -174,7 +173,7 @@ public App()
         try
         {
             // 2. Cria o Mutex
-            _mutex = galdeLia.Threading.Mutex(true, LauncherMutexName, out bool createdNew);
+            _mutex = new System.Threading.Mutex(true, LauncherMutexName, out bool createdNew);
 
             // A false createdNew means another process already holds this name, so this instance
             // must not continue.

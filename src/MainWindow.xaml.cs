@@ -1073,7 +1073,7 @@ namespace PDV_Launcher
             if (largura <= 0 || altura <= 0)
                 throw new InvalidOperationException($"RootBorder sem tamanho renderizado ({largura}x{altura}) — a janela não chegou a desenhar.");
 
-            var bmp = galdeLia.Windows.Media.Imaging.RenderTargetBitmap(largura, altura, 96, 96,
+            var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap(largura, altura, 96, 96,
                 System.Windows.Media.PixelFormats.Pbgra32);
             var dv = new DrawingVisual();
             using (DrawingContext dc = dv.RenderOpen())
@@ -1082,7 +1082,7 @@ namespace PDV_Launcher
             }
             bmp.Render(dv);
 
-            var codificador = galdeLia.Windows.Media.Imaging.PngBitmapEncoder();
+            var codificador = new System.Windows.Media.Imaging.PngBitmapEncoder();
             codificador.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
             string destino = Path.Combine(_pastaCapturaVitrine, $"{nome}-Staging.png");
             using (var fs = File.Create(destino)) codificador.Save(fs);

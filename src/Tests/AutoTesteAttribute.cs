@@ -12,6 +12,9 @@ namespace PDV_Launcher.Tests
         public object ResultadoEsperado { get; }
         public object[] Parametros { get; }
 
+        /// <summary>Sem argumento: o caso espera true.</summary>
+        public AutoTesteAttribute() : this(true) { }
+
         public AutoTesteAttribute(object resultadoEsperado, params object[] parametros)
         {
             ResultadoEsperado = resultadoEsperado;

@@ -71,7 +71,7 @@ namespace PDV_Launcher.Tests
             // With no version file, the exe's FileVersion is used as it stands, keeping the fourth
             // field.
             var (inst, fonte) = VersaoInstaladaPdv.Resolver(null, "1.0.75.0");
-            return Igual("1.0.75.0", inst ?? "", "so-exe") && fonte.StartsWith("PDV_Newsystem.exe");
+            return Igual("1.0.75.0", inst ?? "", "so-exe") && fonte.StartsWith("PDV_Galdelia.exe");
         }
 
         [AutoTeste]
@@ -83,7 +83,7 @@ namespace PDV_Launcher.Tests
             var (b, fb) = VersaoInstaladaPdv.Resolver("1.0.75", "1.0.88.0");
             // On a tie the file is the source, and its three-field form is kept.
             var (c, fc) = VersaoInstaladaPdv.Resolver("1.0.75", "1.0.75.0");
-            return Igual("1.0.75.0", a ?? "", "div-a") && fa.StartsWith("PDV_Newsystem.exe")
+            return Igual("1.0.75.0", a ?? "", "div-a") && fa.StartsWith("PDV_Galdelia.exe")
                 && Igual("1.0.75", b ?? "", "div-b") && fb.StartsWith("local_version.txt")
                 && Igual("1.0.75", c ?? "", "div-c") && fc == "local_version.txt";
         }

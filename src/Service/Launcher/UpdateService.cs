@@ -157,7 +157,7 @@ namespace PDV_Launcher.Service.Launcher
                     new[] { AppPaths.NomeExecutavelLauncher, AppPaths.NomeExecutavelLauncherLegado },
                     Environment.GetEnvironmentVariable("NS_LAUNCHER_SALTO_PARA"));
                 LauncherLogger.Log($"[Convergencia] local {CurrentLauncherVersion}, alvo {versaoAlvo}: {busca.Veredito} - {busca.Detalhe}");
-                if (busca.Veredito != ConvergenciaDeLauncher.VeredictoBusca.Convergida) {
+                if (busca.Veredito != ConvergenciaDeLauncher.Veredito.Candidato) {
                     return false;
                 }
                 var caminho = busca.Caminho!;

@@ -7,7 +7,6 @@ using System.Text.Json.Nodes;
 using PDV_Launcher.Models;
 using PDV_Launcher.Service.PDV;
 using PDV_Launcher.Service.Shared;
-using PDV_Launcher.Service.UI;
 
 namespace PDV_Launcher.Service.Launcher
 {

@@ -19,7 +19,7 @@ namespace PDV_Launcher.Service.PDV
         /// Versão declarada do PDV instalado na estação e a fonte usada.
         /// Sem nenhuma versão válida: (null, "sem instalacao").
         /// </summary>
-        public static (string versao, string fonte) Ler(AppPaths paths)
+        public static (string instalada, string fonte) Ler(AppPaths paths)
         {
             if (paths == null) return (null, "sem instalacao");
             string textoLocal = null;
@@ -40,7 +40,7 @@ namespace PDV_Launcher.Service.PDV
         }
 
         /// <summary>Decisão pura do par (local_version.txt, FileVersion).</summary>
-        public static (string versao, string fonte) Resolver(string textoLocalVersion, string fileVersionExe)
+        public static (string instalada, string fonte) Resolver(string textoLocalVersion, string fileVersionExe)
         {
             // Empty text, unparseable text and all-zero versions all count as missing, so they
             // cannot win the comparison below.
@@ -65,7 +65,7 @@ namespace PDV_Launcher.Service.PDV
         /// Versão instalada reportada à API: instalada menor que a alvo é devolvida como está;
         /// igual ou maior que a alvo é reparo e reporta 0.0.0; sem versão também reporta 0.0.0.
         /// </summary>
-        public static (string versao, string fonte) EscolherParaApi(string instalada, string fonte, string alvo)
+        public static (string valor, string motivo) EscolherParaApi(string instalada, string fonte, string alvo)
         {
             // Null or blank becomes 0.0.0, which the API reads as a first installation.
             if (string.IsNullOrWhiteSpace(instalada))

@@ -1,0 +1,14 @@
+// Substituto de teste do System.Windows.MessageBox do WPF, que não existe fora do Windows:
+// o LauncherLogger (linkado de src/) o chama ao falhar em limpar o log. Aqui a mensagem vai
+// para o console.
+namespace System.Windows
+{
+    public enum MessageBoxButton { OK }
+    public enum MessageBoxImage { Warning }
+
+    public static class MessageBox
+    {
+        public static void Show(string texto, string titulo, MessageBoxButton botoes, MessageBoxImage icone)
+            => Console.WriteLine($"[{titulo}] {texto}");
+    }
+}
