@@ -245,8 +245,8 @@ namespace PDV_Launcher.Views
 
             // A GUID in the name keeps two runs from sharing a script file.
             string caminhoScript = Path.Combine(AmbienteDeTeste.PastaTemp(), $"pdv_uninstall_{Guid.NewGuid()}.cmd");
-            // Code page 850 needs an encoding provider registered on .NET 8, and it must match
-            // what cmd can read after chcp.
+            // Code page 850 only exists on .NET once the code-pages provider is registered.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             File.WriteAllText(caminhoScript, sb.ToString(), Encoding.GetEncoding(850));
             return caminhoScript;
         }
