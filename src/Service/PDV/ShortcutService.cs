@@ -85,7 +85,10 @@ namespace PDV_Launcher.Service.PDV
                 leitor.BaseStream.Position = 0x4C;
 
                 if ((flags & TemListaDeIds) != 0)
-                    leitor.BaseStream.Position += leitor.ReadUInt16();
+                {
+                    int tamanhoDaLista = leitor.ReadUInt16();
+                    leitor.BaseStream.Position += tamanhoDaLista;
+                }
 
                 string? alvo = null;
                 if ((flags & TemLinkInfo) != 0)
