@@ -1,6 +1,6 @@
-// Substituto de teste do System.Windows.MessageBox do WPF, que não existe fora do Windows:
-// o LauncherLogger (linkado de src/) o chama ao falhar em limpar o log. Aqui a mensagem vai
-// para o console.
+// Substituto do System.Windows.MessageBox do WPF para os testes no Linux, onde o WPF não existe:
+// o LauncherLogger (linkado de src/ no projeto de testes) o chama ao falhar em limpar o log.
+// Aqui a mensagem vai para o console.
 namespace System.Windows
 {
     public enum MessageBoxButton { OK }
