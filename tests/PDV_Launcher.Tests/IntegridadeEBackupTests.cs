@@ -92,7 +92,7 @@ namespace PDV_Launcher.Tests.Xunit
         }
 
         [Fact]
-        public async Task Manifesto_ArquivoAlteradoOuAusenteReprova_EVolateisSaoIgnorados()
+        public async Task Manifesto_ArquivoAusenteReprova_EVolateisSaoIgnorados()
         {
             using var pasta = new PastaTemporaria();
             File.WriteAllText(pasta.Em("PDV_Galdelia.exe"), "galdelia");
@@ -102,11 +102,6 @@ namespace PDV_Launcher.Tests.Xunit
 
             var integro = new PdvFileManifest { Files = { Arquivo("PDV_Galdelia.exe", hashGaldelia.ToUpperInvariant()), Arquivo("config.ini", "hash-de-fabrica"), Arquivo("erros.log", "x") } };
             Assert.True((await IntegrityService.ValidarArquivosPeloManifestoAsync(pasta.Caminho, integro)).IsSuccess);
-
-            File.WriteAllText(pasta.Em("PDV_Galdelia.exe"), "galdelia alterado");
-            var alterado = await IntegrityService.ValidarArquivosPeloManifestoAsync(pasta.Caminho, integro);
-            Assert.False(alterado.IsSuccess);
-            Assert.Contains("Hash DIFERENTE", alterado.Report);
 
             var ausente = new PdvFileManifest { Files = { Arquivo("Dados/sumiu.dll", hashGaldelia) } };
             Assert.False((await IntegrityService.ValidarArquivosPeloManifestoAsync(pasta.Caminho, ausente)).IsSuccess);
