@@ -57,7 +57,7 @@ namespace PDV_Launcher.Service.PDV
             _httpClient = new HttpClient(AmbienteDeTeste.Envolver(handler)) { Timeout = TimeSpan.FromMinutes(10) };
             if (!_httpClient.DefaultRequestHeaders.Contains("Token-Acesso"))
             {
-                _httpClient.DefaultRequestHeaders.Add("Token-Acesso", "TOKEN_ACESSO_PLACEHOLDER");
+                _httpClient.DefaultRequestHeaders.Add("Token-Acesso", AppConstants.TokenAcesso);
                 _httpClient.DefaultRequestHeaders.Add("User-Agent", "PDV-GaldeLia-Launcher/1.0");
             }
             var manifest = ConfigService.Current;
@@ -476,7 +476,7 @@ namespace PDV_Launcher.Service.PDV
                 long timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 // The signature is the lowercase SHA-256 hex of the Unix seconds followed by the
                 // access token. It must use the same ts value that is placed in the query.
-                var assinatura = CalcularHashString($"{timestamp}TOKEN_ACESSO_PLACEHOLDER");
+                var assinatura = CalcularHashString($"{timestamp}{AppConstants.TokenAcesso}");
                 // "&" is used when the URL already has a query, so existing parameters are kept.
                 var separador = urlDoJson.Contains('?') ? "&" : "?";
                 urlAssinada = $"{urlDoJson}{separador}ts={timestamp}&sig={assinatura}";
