@@ -245,7 +245,8 @@ namespace PDV_Launcher.Views
 
             // A GUID in the name keeps two runs from sharing a script file.
             string caminhoScript = Path.Combine(AmbienteDeTeste.PastaTemp(), $"pdv_uninstall_{Guid.NewGuid()}.cmd");
-            // UTF-8 sem BOM: depois do chcp 65001 o cmd lê o arquivo como UTF-8, e um BOM quebraria o "@echo off".
+            // UTF-8 sem BOM: depois do chcp 65001 o cmd lê o arquivo como UTF-8, e um BOM
+            // quebraria o "@echo off".
             File.WriteAllText(caminhoScript, sb.ToString(), new UTF8Encoding(false));
             return caminhoScript;
         }
