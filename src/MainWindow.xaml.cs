@@ -55,7 +55,7 @@ namespace PDV_Launcher
             InitializeComponent();
             _modoVitrine = modoVitrine;
             _pastaCapturaVitrine = pastaCapturaVitrine;
-            AplicarIdentidadeDoAmbiente();
+            AplicarIdentidadeDoAmbiente(AppConstants.AmbienteAtual);
             TxtVersao.Text = "Launcher v" + VersaoLauncher;
             ThemeManager.AplicarTemaSazonal(ChristmasDecorations, RootBorder, RootShadow);
             Title = modoVitrine ? $"PDV GaldeLia Launcher | v{VersaoLauncher} (Staging)" : "PDV GaldeLia Launcher";
@@ -63,10 +63,10 @@ namespace PDV_Launcher
         }
 
         // Diferenciação visual do ambiente: o rótulo e a paleta do cromeado vêm do
-        // nome do ambiente; Produção usa os pincéis de produção, o resto os de teste.
-        private void AplicarIdentidadeDoAmbiente()
+        // nome do ambiente (o do build na abertura, o do manifesto depois que ele chega);
+        // Produção usa os pincéis de produção, o resto os de teste.
+        private void AplicarIdentidadeDoAmbiente(string ambienteManifesto)
         {
-            string ambienteManifesto = "Staging";
             bool isProducao = ambienteManifesto
                 .StartsWith("Produ", StringComparison.OrdinalIgnoreCase);
             Brush pincel = (Brush)FindResource(
@@ -146,6 +146,7 @@ namespace PDV_Launcher
                 
                 string ambiente = _launcherUpdateService.CurrentManifest?.Ambiente ?? "Desconhecido";
                 Title = $"PDV GaldeLia | v{_launcherUpdateService.CurrentLauncherVersion} ({ambiente})";
+                AplicarIdentidadeDoAmbiente(ambiente);
 
                 Narrar("Ambiente", $"Operando em: {ambiente}");
 

@@ -85,8 +85,9 @@ public static class PdvCredentialReader
             using var reader = new StreamReader(cs);
             return reader.ReadToEnd();
         }
-        catch
+        catch (Exception ex)
         {
+            LauncherLogger.Log($"[PdvCredentialReader] Valor guardado não pôde ser descriptografado: {ex.Message}");
             return null;
         }
     }

@@ -221,9 +221,12 @@ namespace PDV_Launcher.Service.Launcher
                 
                 var args = string.Join(" ", argmutations);
 
-                // Reusa o checksum informado pelo servidor para o pacote do launcher; sem ele,
-                // calcula aqui o hash do zip local antes de entregar ao processo externo.
-                string checksum = _checksumPacoteLauncher ?? await PdvUpdateService.CalcularHashArquivoAsync(caminhoZipBaixado);
+                // Reusa o checksum informado pelo servidor para o pacote do launcher; sem ele
+                // (ausente ou em branco), calcula aqui o hash do zip local antes de entregar ao
+                // processo externo.
+                string checksum = string.IsNullOrWhiteSpace(_checksumPacoteLauncher)
+                    ? await PdvUpdateService.CalcularHashArquivoAsync(caminhoZipBaixado)
+                    : _checksumPacoteLauncher;
                 args += $" --zip-sha256={checksum.Trim().ToLowerInvariant()}";
 
                 bool pedirElevacao = ElevacaoService.PrecisaElevarParaGravarEm(targetDir);
