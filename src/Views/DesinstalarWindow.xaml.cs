@@ -29,12 +29,12 @@ namespace PDV_Launcher.Views
 
             // When no install path is recorded, this falls back to "<Program Files>\PDV GaldeLia",
             // so removal targets that folder.
-            var caminhoDe = SystemUtils.LerCaminhoInstalacao();
-            if (string.IsNullOrWhiteSpace(caminhoDe))
+            var caminhoInstalacao = SystemUtils.LerCaminhoInstalacao();
+            if (string.IsNullOrWhiteSpace(caminhoInstalacao))
             {
-                caminhoDe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), NomeApp);
+                caminhoInstalacao = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), NomeApp);
             }
-            _paths = new AppPaths(caminhoDe);
+            _paths = new AppPaths(caminhoInstalacao);
 
             string nomeAppSemEspacos = NomeApp.Replace(" ", "");
             // Yields "Software\Microsoft\Windows\CurrentVersion\Uninstall\PDVGaldeLia", opened

@@ -217,9 +217,9 @@ namespace PDV_Launcher.Service.Launcher
                 int pid = Environment.ProcessId;
                 string mutexName = PDV_Launcher.App.LauncherMutexName;
                 string preservar = "config.ini|pdv_database.db|ns_config.bin|.installed";
-                List<string> argmutations = [$"--pid={pid}", $"--zip-path=\"{caminhoZipBaixado}\"", $"--target-dir=\"{targetDir}\"", $"--exe-name=\"{targetExeName}\"", $"--mutex=\"{mutexName}\"", $"--preserve=\"{preservar}\""];
+                List<string> argumentosUpdater = [$"--pid={pid}", $"--zip-path=\"{caminhoZipBaixado}\"", $"--target-dir=\"{targetDir}\"", $"--exe-name=\"{targetExeName}\"", $"--mutex=\"{mutexName}\"", $"--preserve=\"{preservar}\""];
                 
-                var args = string.Join(" ", argmutations);
+                var args = string.Join(" ", argumentosUpdater);
 
                 // Reusa o checksum informado pelo servidor para o pacote do launcher; sem ele
                 // (ausente ou em branco), calcula aqui o hash do zip local antes de entregar ao

@@ -215,8 +215,8 @@ namespace PDV_Launcher.Service.PDV
         {
             // One quarantine folder per restore, named by time so LimparPastasAntigas can keep the
             // newest by ordinal name.
-            string correntio = Path.Combine(pastaBackup, PastaCorrompidos, DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss"));
-            Directory.CreateDirectory(correntio);
+            string quarentena = Path.Combine(pastaBackup, PastaCorrompidos, DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss"));
+            Directory.CreateDirectory(quarentena);
 
             // O backup é copiado ao lado do banco antes de qualquer coisa ser movida.
             string pendente = dbDestino + ".restaurando";
@@ -229,11 +229,11 @@ namespace PDV_Launcher.Service.PDV
             {
                 string sidecar = dbDestino + sufixo;
                 if (File.Exists(sidecar))
-                    File.Move(sidecar, Path.Combine(correntio, Path.GetFileName(sidecar)), true);
+                    File.Move(sidecar, Path.Combine(quarentena, Path.GetFileName(sidecar)), true);
             }
 
             if (File.Exists(dbDestino))
-                File.Move(dbDestino, Path.Combine(correntio, Path.GetFileName(dbDestino)), true);
+                File.Move(dbDestino, Path.Combine(quarentena, Path.GetFileName(dbDestino)), true);
 
             // No overwrite flag: the destination was just moved away, so an unexpected file here
             // makes this throw rather than be replaced.

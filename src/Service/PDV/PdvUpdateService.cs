@@ -91,7 +91,7 @@ namespace PDV_Launcher.Service.PDV
                             networkStream,
                             leaveInnerStreamOpen: false,
                             userCertificateValidationCallback: (sender, cert, chain, sslPolicyErrors) =>
-                                ValidarErRegistrarCertificado(context.DnsEndPoint.Host, cert, chain, sslPolicyErrors));
+                                ValidarERegistrarCertificado(context.DnsEndPoint.Host, cert, chain, sslPolicyErrors));
                         try
                         {
                             var opcoes = new System.Net.Security.SslClientAuthenticationOptions
@@ -122,7 +122,7 @@ namespace PDV_Launcher.Service.PDV
             };
         }
 
-        private static bool ValidarErRegistrarCertificado(string host, System.Security.Cryptography.X509Certificates.X509Certificate? certificate, System.Security.Cryptography.X509Certificates.X509Chain? chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
+        private static bool ValidarERegistrarCertificado(string host, System.Security.Cryptography.X509Certificates.X509Certificate? certificate, System.Security.Cryptography.X509Certificates.X509Chain? chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
             try
             {

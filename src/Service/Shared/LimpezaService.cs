@@ -164,15 +164,15 @@ namespace PDV_Launcher.Service.Shared
                     // Only the tail is kept, up to 65536 characters, so a huge report cannot make
                     // the archive grow without limit. For a 100000-character report, the first
                     // 34464 characters are dropped.
-                    string texto2 = texto.Length > MaxBytesArquivados
+                    string trecho = texto.Length > MaxBytesArquivados
                         ? texto.Substring(texto.Length - MaxBytesArquivados)
                         : texto;
 
                     var cab = new StringBuilder();
                     cab.AppendLine($"----- arquivado da Area de Trabalho ({caminho}) em {DateTime.Now:dd/MM/yyyy HH:mm:ss} -----");
-                    cab.Append(texto2);
+                    cab.Append(trecho);
                     // This makes sure the next appended block starts on its own line.
-                    if (!texto2.EndsWith("\n")) cab.AppendLine();
+                    if (!trecho.EndsWith("\n")) cab.AppendLine();
                     // The content is appended to the archive before the desktop file is deleted.
                     // If the delete fails, the report is archived again on the next run.
                     File.AppendAllText(destino, cab.ToString());
@@ -700,13 +700,13 @@ namespace PDV_Launcher.Service.Shared
                 if (partes.Length != 2) continue;
 
                 string caminho = partes[0].Trim();
-                string docavulso = partes[1].Trim();
+                string instaladorAvulso = partes[1].Trim();
                 string nome = Path.GetFileName(caminho);
 
                 // A missing companion also drops the line, since it is not added to manter.
                 if (!File.Exists(caminho)) continue;
 
-                if (File.Exists(docavulso))
+                if (File.Exists(instaladorAvulso))
                 {
                     manter.Add(linha); // o avulso ainda existe: o companheiro espera por ele
                     continue;
