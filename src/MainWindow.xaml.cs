@@ -893,7 +893,7 @@ namespace PDV_Launcher
                 }
 
                 PDV_Launcher.Service.Shared.LauncherLogger.Log(
-                    $"[Instalação] concluída. Log do produto: {Path.Combine(_paths.PastaLauncher, "laucher_log.txt")}");
+                    $"[Instalação] concluída. Log do produto: {Path.Combine(_paths.PastaLauncher, LauncherLogger.NomeArquivoLog)}");
                 PDV_Launcher.Service.Shared.LauncherLogger.AnexarAoLogDoProduto(_paths.PastaLauncher);
                 // Sobra de trabalho do instalador: a pasta Launcher do produto é o endereço oficial
                 PDV_Launcher.Service.Shared.PastasDoLauncher.LimparTrabalhoDoInstalador();

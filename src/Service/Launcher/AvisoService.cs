@@ -175,7 +175,7 @@ namespace PDV_Launcher.Service.Launcher
                 using var handler = new HttpClientHandler { AllowAutoRedirect = false };
                 using var http = new HttpClient(AmbienteDeTeste.Envolver(handler));
                 http.Timeout = TimeoutImagem;
-                http.DefaultRequestHeaders.Add("User-Agent", "PDV-GaldeLia-Launcher/1.0");
+                http.DefaultRequestHeaders.Add("User-Agent", AppConstants.UserAgent);
 
                 // ResponseHeadersRead returns once the headers arrive, so status and
                 // Content-Length can be checked before the body is read and a large body never
@@ -360,7 +360,7 @@ namespace PDV_Launcher.Service.Launcher
                 using var handler = new HttpClientHandler { AllowAutoRedirect = false };
                 using var http = new HttpClient(AmbienteDeTeste.Envolver(handler));
                 http.Timeout = TimeoutBusca;
-                http.DefaultRequestHeaders.Add("User-Agent", "PDV-GaldeLia-Launcher/1.0");
+                http.DefaultRequestHeaders.Add("User-Agent", AppConstants.UserAgent);
 
                 // The buffered GetAsync reads the whole body before the size check, so the 64 KB
                 // cap limits what gets parsed, not what gets downloaded. TimeoutBusca still bounds

@@ -24,7 +24,7 @@ namespace PDV_Launcher.Service.Launcher
             _http = new HttpClient(AmbienteDeTeste.Envolver(new System.Net.Http.HttpClientHandler())) { Timeout = TimeSpan.FromSeconds(15) };
             // The access token is sent with every request made by this client, for the lifetime of
             // the instance.
-            _http.DefaultRequestHeaders.Add("Token-Acesso", "<TOKEN_ACESSO>");
+            _http.DefaultRequestHeaders.Add("Token-Acesso", AppConstants.TokenAcesso);
             _http.DefaultRequestHeaders.Add("User-Agent", "PDV-Launcher-ConfigManager");
         }
 

@@ -245,9 +245,9 @@ namespace PDV_Launcher.Service.Launcher
         {
             try
             {
-                // The build environment is a fixed literal here, so the "debug" early return
-                // applies only if that literal is changed to "debug".
-                string ambienteLauncher = NormalizarAmbiente("Staging");
+                // The build environment is the AppConstants.AmbienteAtual constant, so the "debug"
+                // early return applies only if that constant is changed to "debug".
+                string ambienteLauncher = NormalizarAmbiente(AppConstants.AmbienteAtual);
                 if (ambienteLauncher == "debug") return;
 
                 string ambienteRotasNormalizado = NormalizarAmbiente(ambienteRotas);
@@ -258,7 +258,7 @@ namespace PDV_Launcher.Service.Launcher
                 {
                     LauncherLogger.Log(
                         $"[ConfigSync] ⚠️ AMBIENTES DIVERGENTES: Launcher compilado para " +
-                        $"\"{"Staging"}\" (decide de onde baixar atualização), mas " +
+                        $"\"{AppConstants.AmbienteAtual}\" (decide de onde baixar atualização), mas " +
                         $"rotas.php devolveu ambiente=\"{ambienteRotas}\" (decide o BaseUrl gravado no " +
                         $"ns_config.bin). Consequência: o PDV vai consumir a API do ambiente " +
                         $"\"{ambienteRotas}\" — o que veio do servidor, não o do build do Launcher. " +

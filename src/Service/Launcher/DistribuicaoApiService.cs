@@ -44,7 +44,7 @@ public class DistribuicaoApiService
         {
             Timeout = TimeSpan.FromSeconds(30)
         };
-        _httpClient.DefaultRequestHeaders.Add("User-Agent", "PDV-GaldeLia-Launcher/1.0");
+        _httpClient.DefaultRequestHeaders.Add("User-Agent", AppConstants.UserAgent);
     }
 
     public async Task<ResultadoAtualizacao> ObterAtualizacaoAsync(string clientId, string clientSecret, string versaoAtual)
@@ -158,7 +158,7 @@ public class DistribuicaoApiService
     {
         var payload = new AtualizacaoRequest
         {
-            Produto = "pdv-app",
+            Produto = AppConstants.DistribuicaoProduto,
             VersaoAtual = versaoAtual,
             Ambiente = AmbienteParaPayload()
         };

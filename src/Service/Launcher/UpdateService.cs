@@ -155,7 +155,7 @@ namespace PDV_Launcher.Service.Launcher
                     atual,
                     versaoAlvo,
                     new[] { AppPaths.NomeExecutavelLauncher, AppPaths.NomeExecutavelLauncherLegado },
-                    Environment.GetEnvironmentVariable("NS_LAUNCHER_SALTO_PARA"));
+                    Environment.GetEnvironmentVariable(ConvergenciaDeLauncher.VariavelDeSalto));
                 LauncherLogger.Log($"[Convergencia] local {CurrentLauncherVersion}, alvo {versaoAlvo}: {busca.Veredito} - {busca.Detalhe}");
                 if (busca.Veredito != ConvergenciaDeLauncher.Veredito.Candidato) {
                     return false;
@@ -181,7 +181,7 @@ namespace PDV_Launcher.Service.Launcher
                     WorkingDirectory = pasta,
                     UseShellExecute = false
                 };
-                psi.Environment["NS_LAUNCHER_SALTO_PARA"] = versaoAlvo;
+                psi.Environment[ConvergenciaDeLauncher.VariavelDeSalto] = versaoAlvo;
 
                 var app = System.Windows.Application.Current as PDV_Launcher.App;
                 app?.LiberarMutexParaRelancar();

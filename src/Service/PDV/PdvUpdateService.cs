@@ -58,7 +58,7 @@ namespace PDV_Launcher.Service.PDV
             if (!_httpClient.DefaultRequestHeaders.Contains("Token-Acesso"))
             {
                 _httpClient.DefaultRequestHeaders.Add("Token-Acesso", AppConstants.TokenAcesso);
-                _httpClient.DefaultRequestHeaders.Add("User-Agent", "PDV-GaldeLia-Launcher/1.0");
+                _httpClient.DefaultRequestHeaders.Add("User-Agent", AppConstants.UserAgent);
             }
             var manifest = ConfigService.Current;
             _urlBaseDireta = manifest.UrlUpdatePdv;
@@ -156,7 +156,7 @@ namespace PDV_Launcher.Service.PDV
         {
             // A fresh Guid in the query makes each request a distinct URL, so caches in the path
             // cannot serve a stale version file.
-            var urlMaster = $"{_urlBaseDireta}{"PDVVersionMaster.json"}?c={Guid.NewGuid()}";
+            var urlMaster = $"{_urlBaseDireta}{AppConstants.FileMasterPdv}?c={Guid.NewGuid()}";
             LauncherLogger.Log($"[PDV] Master: {urlMaster}");
 
             string jsonMaster = await _httpClient.GetStringAsync(urlMaster);
@@ -166,7 +166,7 @@ namespace PDV_Launcher.Service.PDV
             // it.
             if (string.IsNullOrWhiteSpace(masterInfo?.CurrentFolder)) throw new Exception("Master inválido");
 
-            var urlDetalhes = $"{_urlBaseDireta}{masterInfo.CurrentFolder}/{"PDVVersion.json"}?c={Guid.NewGuid()}";
+            var urlDetalhes = $"{_urlBaseDireta}{masterInfo.CurrentFolder}/{AppConstants.FileDetailPdv}?c={Guid.NewGuid()}";
             LauncherLogger.Log($"[PDV] Detalhes: {urlDetalhes}");
 
             string jsonDetalhes = await _httpClient.GetStringAsync(urlDetalhes);

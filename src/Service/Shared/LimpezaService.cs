@@ -49,7 +49,7 @@ namespace PDV_Launcher.Service.Shared
             "^PDV_Launcher_[A-Za-z0-9]+\\.exe$", RegexOptions.IgnoreCase);
 
         // Companheiros que o .exe avulso deixa na PASTA DELE.
-        private static readonly string[] CompanheirosDoLauncherAvulso = { "ns_config.bin", "laucher_log.txt" };
+        private static readonly string[] CompanheirosDoLauncherAvulso = { "ns_config.bin", LauncherLogger.NomeArquivoLog };
 
         // A unica linha que o Launcher sabe escrever no log: [dd/MM/yyyy HH:mm:ss] - ...
         private static readonly Regex LinhaDeLogNossa = new(
@@ -501,7 +501,7 @@ namespace PDV_Launcher.Service.Shared
                         if (!ConteudoEhNosso(caminho)) continue; // de outro software: nao apaga
 
                         // O log do avulso e arquivado antes de apagar.
-                        if (alvo.Equals("laucher_log.txt", StringComparison.OrdinalIgnoreCase) &&
+                        if (alvo.Equals(LauncherLogger.NomeArquivoLog, StringComparison.OrdinalIgnoreCase) &&
                             !ArquivarLogDoInstalador(ctx, res, caminho))
                             continue;
 
@@ -519,7 +519,7 @@ namespace PDV_Launcher.Service.Shared
             string nome = Path.GetFileName(caminho);
 
             // So le o conteudo, sem travar o arquivo.
-            if (nome.Equals("laucher_log.txt", StringComparison.OrdinalIgnoreCase))
+            if (nome.Equals(LauncherLogger.NomeArquivoLog, StringComparison.OrdinalIgnoreCase))
             {
                 using var log = new FileStream(
                     caminho, FileMode.Open, FileAccess.Read,
@@ -717,7 +717,7 @@ namespace PDV_Launcher.Service.Shared
                 if (!CompanheirosDoLauncherAvulso.Contains(nome, StringComparer.OrdinalIgnoreCase)) continue;
                 if (EstaDentroDe(caminho, ctx.RaizInstalacao)) continue;
 
-                if (nome.Equals("laucher_log.txt", StringComparison.OrdinalIgnoreCase) &&
+                if (nome.Equals(LauncherLogger.NomeArquivoLog, StringComparison.OrdinalIgnoreCase) &&
                     !ArquivarLogDoInstalador(ctx, res, caminho))
                 {
                     manter.Add(linha); // arquivamento falhou: nao apaga
@@ -750,7 +750,7 @@ namespace PDV_Launcher.Service.Shared
                     ? texto.Substring(texto.Length - MaxBytesArquivados)
                     : texto;
 
-                string destino = Path.Combine(ctx.PastaLauncher, "laucher_log.txt");
+                string destino = Path.Combine(ctx.PastaLauncher, LauncherLogger.NomeArquivoLog);
                 // A newline is added only when the excerpt does not end with one, so the next
                 // archived block starts on its own line.
                 string separador = trecho.EndsWith("\n") ? "" : Environment.NewLine;
