@@ -395,10 +395,8 @@ namespace PDV_Launcher
                     await _pdvUpdateService.InstalarUpdateComPreservacaoAsync(zip, _paths.PastaApp);
                     
                     // 3. Reparos pós-Extract
-                    string exeLauncher = _paths.ExecutavelLauncher;
-
                     // Atualiza o registro do desinstalador no Windows
-                    PDV_Launcher.Service.PDV.ShortcutService.RegistrarDesinstaladorNoWindows(NomeApp, _paths.RaizInstalacao, exeLauncher, info.Version!);
+                    PDV_Launcher.Service.PDV.ShortcutService.RegistrarDesinstaladorNoWindows(NomeApp, _paths.RaizInstalacao, _paths.ExecutavelLauncher, info.Version!);
 
                     // Atualiza versão local
                     await File.WriteAllTextAsync(_paths.ArquivoVersaoLocal, info.Version!);
@@ -868,15 +866,12 @@ namespace PDV_Launcher
                 File.Create(Path.Combine(_paths.RaizInstalacao, NomeArquivoMarcador)).Close();
 
                 // O atalho aponta para o launcher desta instalação
-                var launcherExe = _paths.ExecutavelLauncher;
                 PDV_Launcher.Service.PDV.ShortcutService.GarantirAtalhoApontandoPara(
-                    NomeApp, launcherExe, _paths.PastaLauncher);
-                
-                string exeLauncher = _paths.ExecutavelLauncher;
+                    NomeApp, _paths.ExecutavelLauncher, _paths.PastaLauncher);
 
                 // Versao instalada e lida do info; fallback "1.0.0" so' quando ausente
                 string versaoInstalada = info.Version ?? "1.0.0";
-                PDV_Launcher.Service.PDV.ShortcutService.RegistrarDesinstaladorNoWindows(NomeApp, _paths.RaizInstalacao, exeLauncher, versaoInstalada);
+                PDV_Launcher.Service.PDV.ShortcutService.RegistrarDesinstaladorNoWindows(NomeApp, _paths.RaizInstalacao, _paths.ExecutavelLauncher, versaoInstalada);
 
                 string exeInstalado = _paths.ExecutavelLauncher;
                 string exeAtual = Environment.ProcessPath!;

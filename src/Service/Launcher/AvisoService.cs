@@ -188,12 +188,12 @@ namespace PDV_Launcher.Service.Launcher
                 // under a less specific log message.
                 if (codeInt >= 300 && codeInt < 400)
                 {
-                    LauncherLogger.Log($"[Aviso] Imagem recusada: servidor respondeu redirecionamento (HTTP {(int)resp.StatusCode}) — não seguido por segurança ('{urlImagem}').");
+                    LauncherLogger.Log($"[Aviso] Imagem recusada: servidor respondeu redirecionamento (HTTP {codeInt}) — não seguido por segurança ('{urlImagem}').");
                     return;
                 }
                 if (!resp.IsSuccessStatusCode)
                 {
-                    LauncherLogger.Log($"[Aviso] Imagem recusada: HTTP {(int)resp.StatusCode} ao baixar '{urlImagem}'.");
+                    LauncherLogger.Log($"[Aviso] Imagem recusada: HTTP {codeInt} ao baixar '{urlImagem}'.");
                     return;
                 }
                 var declaredLen = resp.Content.Headers.ContentLength;
@@ -369,12 +369,12 @@ namespace PDV_Launcher.Service.Launcher
                 var codeInt = (int)resp.StatusCode;
                 if (codeInt >= 300 && codeInt < 400)
                 {
-                    LauncherLogger.Log($"[Aviso] Atualização: servidor respondeu redirecionamento (HTTP {(int)resp.StatusCode}) — não seguido por segurança, mantendo cache.");
+                    LauncherLogger.Log($"[Aviso] Atualização: servidor respondeu redirecionamento (HTTP {codeInt}) — não seguido por segurança, mantendo cache.");
                     return null;
                 }
                 if (!resp.IsSuccessStatusCode)
                 {
-                    LauncherLogger.Log($"[Aviso] Atualização: HTTP {(int)resp.StatusCode} — mantendo cache.");
+                    LauncherLogger.Log($"[Aviso] Atualização: HTTP {codeInt} — mantendo cache.");
                     return null;
                 }
                 var bytes = await resp.Content.ReadAsByteArrayAsync();

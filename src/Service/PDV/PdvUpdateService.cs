@@ -126,16 +126,15 @@ namespace PDV_Launcher.Service.PDV
         {
             try
             {
-                // The X509Certificate2 path is tried first, with the base certificate as a
-                // fallback. A null certificate logs "(indisponível)".
-                string emissor = (certificate as System.Security.Cryptography.X509Certificates.X509Certificate2)?.Issuer ?? certificate?.Issuer ?? "(indisponível)";
-                string assunto = (certificate as System.Security.Cryptography.X509Certificates.X509Certificate2)?.Subject ?? certificate?.Subject ?? "(indisponível)";
+                // A null certificate logs "(indisponível)".
+                string emissor = certificate?.Issuer ?? "(indisponível)";
+                string assunto = certificate?.Subject ?? "(indisponível)";
                 string statusCadeia = "(sem X509Chain)";
                 // An empty ChainStatus means the chain built without problems. A null chain is
                 // logged as "(sem X509Chain)".
                 if (chain != null && chain.ChainStatus.Length > 0)
                 {
-                    statusCadeia = string.Join("; ", System.Linq.Enumerable.Select(chain.ChainStatus, s => $"{s.Status}: {s.StatusInformation.Trim()}"));
+                    statusCadeia = string.Join("; ", chain.ChainStatus.Select(s => $"{s.Status}: {s.StatusInformation.Trim()}"));
                 }
                 else if (chain != null)
                 {

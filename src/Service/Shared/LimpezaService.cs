@@ -805,7 +805,6 @@ namespace PDV_Launcher.Service.Shared
                 // the call throws, and the catch below turns that into a refusal.
                 var infoAtual = System.Diagnostics.FileVersionInfo.GetVersionInfo(ctx.ExecutavelLauncherInstalado!);
 
-                bool casa;
                 if (string.IsNullOrWhiteSpace(infoArquivo.ProductName))
                 {
                     // Sem ProductName: se o arquivo esta preso por outro processo, adia.
@@ -821,10 +820,10 @@ namespace PDV_Launcher.Service.Shared
                         return PrefixoAdiar + "arquivo preso por outro processo, identidade nao conferida";
                     }
                 }
-                    casa =
-                        !string.IsNullOrWhiteSpace(infoArquivo.ProductName) &&
-                        string.Equals(infoArquivo.ProductName, infoAtual.ProductName, StringComparison.Ordinal) &&
-                        string.Equals(infoArquivo.CompanyName, infoAtual.CompanyName, StringComparison.Ordinal);
+                bool casa =
+                    !string.IsNullOrWhiteSpace(infoArquivo.ProductName) &&
+                    string.Equals(infoArquivo.ProductName, infoAtual.ProductName, StringComparison.Ordinal) &&
+                    string.Equals(infoArquivo.CompanyName, infoAtual.CompanyName, StringComparison.Ordinal);
                 if (!casa)
                     return "ProductName/CompanyName nao sao os do launcher instalado (nao e arquivo nosso)";
             }

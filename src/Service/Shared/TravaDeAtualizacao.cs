@@ -205,7 +205,7 @@ namespace PDV_Launcher.Service.Shared
 
             try
             {
-                Estado estado = JsonSerializer.Deserialize<Estado>(File.ReadAllText(_caminho), (JsonSerializerOptions)null);
+                Estado estado = JsonSerializer.Deserialize<Estado>(File.ReadAllText(_caminho));
                 // A missing target or negative count is treated like corrupt JSON: the record is
                 // ignored and rewritten on the next attempt.
                 if (estado == null || string.IsNullOrWhiteSpace(estado.VersaoAlvo) || estado.Tentativas < 0)
@@ -233,7 +233,7 @@ namespace PDV_Launcher.Service.Shared
             string temporario = _caminho + ".tmp";
             try
             {
-                File.WriteAllText(temporario, JsonSerializer.Serialize(estado, (JsonSerializerOptions)null));
+                File.WriteAllText(temporario, JsonSerializer.Serialize(estado));
                 File.Move(temporario, _caminho, true);
             }
             catch
