@@ -106,7 +106,7 @@ namespace PDV_Launcher
             }
         }
 
-        // --- FASE 1: BOOTSTRAP (Segurança e Configuração) ---
+        // --- BOOTSTRAP (Segurança e Configuração) ---
 
         private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
@@ -354,7 +354,7 @@ namespace PDV_Launcher
         }
 
 
-        // --- FASE 3: LÓGICA DO PDV ---
+        // --- LÓGICA DO PDV ---
         private async Task VerificarAtualizacoesPdvAsync(bool forcarReparo, VersionInfo info)
         {
             if (_paths == null) return;

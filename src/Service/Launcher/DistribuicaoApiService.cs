@@ -17,7 +17,7 @@ public class DistribuicaoApiService
 {
     private readonly HttpClient _httpClient;
 
-    // Cache em MEMÓRIA de access_token (lifetime efêmero, Out of Scope #4 da spec 001/002: nunca persistir em PDV.db).
+    // Cache em MEMÓRIA de access_token (lifetime efêmero: nunca persistir em PDV.db).
     private string? _tokenDispositivo;
 
     // Validade fixa aplicada ao token em cache (4 horas) a partir do momento do login.
